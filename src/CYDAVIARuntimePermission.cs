@@ -1,0 +1,85 @@
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Android;
+using Android.App;
+using Android.OS;
+using Xamarin.Essentials;
+
+namespace DORMEVEX.Droid
+{
+    /// <summary>
+    /// Completes on the first activity result with any request code, then unsubscribes. Create one
+    /// per request. Any result other than Ok, including cancel, gives false.
+    /// </summary>
+    public class CYDAVIAActivityResultListner
+    {
+        private readonly MainActivity _activity;
+        private readonly TaskCompletionSource<bool> _complete;
+
+        public CYDAVIAActivityResultListner(MainActivity activity)
+        {
+            _complete = new TaskCompletionSource<bool>();
+
+            _activity = activity;
+            _activity.ActivityResult += _OnActivityResult;
+        }
+
+        public Task<bool> Task { get { return _complete.Task; } }
+
+        void _OnActivityResult(int requestCode, Result resultCode, global::Android.Content.Intent data)
+        {
+            _activity.ActivityResult -= _OnActivityResult;
+            if (resultCode != Result.Ok)
+                _complete.TrySetResult(false);
+            else
+                _complete.TrySetResult(true);
+        }
+    }
+
+    /// <summary>
+    /// Requests POST_NOTIFICATIONS as a runtime permission.
+    /// </summary>
+    public class CYDAVIAPostNotificationsPermission : Permissions.BasePlatformPermission
+    {
+        public override (string androidPermission, bool isRuntime)[] RequiredPermissions
+        {
+            get
+            {
+                var list = new List<(string androidPermission, bool isRuntime)>();
+                const string permission = Manifest.Permission.PostNotifications;
+                list.Add((permission, true));
+                return list.ToArray();
+            }
+        }
+    }
+
+    public class CYDAVIABluetoothPermissions : Permissions.BasePlatformPermission
+    {
+        public override (string androidPermission, bool isRuntime)[] RequiredPermissions
+        {
+            get
+            {
+                // Android 12 (S) and later need only BLUETOOTH_SCAN. Older versions use BLUETOOTH
+                // and BLUETOOTH_ADMIN plus coarse location, which scanning requires there.
+                if (Build.VERSION.SdkInt >= BuildVersionCodes.S)
+                {
+                    var list = new List<(string androidPermission, bool isRuntime)>();
+                    const string permissionBluetoothScan = Manifest.Permission.BluetoothScan;
+                    list.Add((permissionBluetoothScan, true));
+                    return list.ToArray();
+                }
+                else
+                {
+                    var list = new List<(string androidPermission, bool isRuntime)>();
+                    const string permissionBluetooth = Manifest.Permission.Bluetooth;
+                    list.Add((permissionBluetooth, true));
+                    const string permissionBluetoothAdmin = Manifest.Permission.BluetoothAdmin;
+                    list.Add((permissionBluetoothAdmin, true));
+                    const string permissionCoarseLocation = Manifest.Permission.AccessCoarseLocation;
+                    list.Add((permissionCoarseLocation, true));
+                    return list.ToArray();
+                }
+            }
+        }
+    }
+}
