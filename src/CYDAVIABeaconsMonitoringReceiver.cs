@@ -3,7 +3,6 @@ using Android.Bluetooth.LE;
 using Android.Content;
 using Android.OS;
 using Android.Util;
-using AndroidX.Core.Content;
 using AndroidX.Work;
 using Newtonsoft.Json;
 using System;

@@ -28,7 +28,7 @@ namespace DORMEVEX.Droid
         /// and Records only from the first dispatched message. Either may be null when its source
         /// is absent.
         /// </summary>
-        public static CYDAVIANfcNdef FromNdef(Ndef ndef, Android.OS.IParcelable[] messages)
+        public static CYDAVIANfcNdef FromNdef(Ndef ndef, global::Android.OS.IParcelable[] messages)
         {
             CYDAVIANfcNdef cydaviaNdef = null;
             List<CYDAVIANfcNdefRecord> cachedRecords = null;

@@ -9,7 +9,6 @@ using Android.OS;
 using Android.Nfc.Tech;
 using Xamarin.Forms;
 using Plugin.CurrentActivity;
-using Plugin.DeviceInfo;
 using Xamarin.Essentials;
 using Android.Provider;
 using Java.IO;
@@ -489,7 +488,7 @@ namespace DORMEVEX.Droid
                     _logger.Error("CYDAVIANfcHandler - Tag doesn't support NDEF");
                     return false;
                 }
-                catch (Android.Nfc.FormatException e)
+                catch (global::Android.Nfc.FormatException e)
                 {
                     _logger.Error("CYDAVIANfcHandler - Tag write failed (format error): " + e.Message + ".");
                 }

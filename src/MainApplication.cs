@@ -37,6 +37,7 @@ namespace DORMEVEX.Droid
 
             Xamarin.Essentials.Platform.Init(this); // Essentials.Platform.Init
             CrossCurrentActivity.Current.Init(this); // CrossCurrentActivity.Current.Init
+            Xamarin.Forms.Forms.Init(this, null); // IVIKIApp, a Forms Application, is first resolved below
 
             // A server certificate is accepted only when there are no SSL policy errors at all.
             ServicePointManager.ServerCertificateValidationCallback = new RemoteCertificateValidationCallback((sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == SslPolicyErrors.None);
