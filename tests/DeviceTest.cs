@@ -21,5 +21,15 @@ namespace DORMEVEX.Tests
         }
 
         protected static T Resolve<T>() where T : class => Resolver.Resolve<T>();
+
+        protected const string Office = "11111111-2222-3333-4444-555555555555";
+
+        /// <summary>A location server on the port that knows "office" (token tok1, NFC device
+        /// 04A1B2), with the device holding that location and its token.</summary>
+        protected string WithOffice(int port, params string[] more)
+        {
+            Run($"server {port}", "server add office tok1 04A1B2", $"location {Office} http://127.0.0.1:{port}/office Office", $"token http://127.0.0.1:{port}/office tok1");
+            return Run(more);
+        }
     }
 }
