@@ -48,7 +48,7 @@ namespace DORMEVEX
 
         public CYDAVIALocation[] Locations
         {
-            get => _Get<CYDAVIALocation[]>(LocationsKey);
+            get => _Get<CYDAVIALocation[]>(LocationsKey) ?? new CYDAVIALocation[0];
             set => Preferences.Set(LocationsKey, JsonConvert.SerializeObject(value));
         }
 

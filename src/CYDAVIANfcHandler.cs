@@ -315,7 +315,7 @@ namespace DORMEVEX.Droid
             _operationStatus = CYDAVIANfcOperationStatus.Normal;
 
             // Inform external classes.
-            MessagingCenter.Send<CYDAVIANfcTag>(tag, "NfcVerifyOperationCompleted");
+            MessagingCenter.Send<CYDAVIANfcHandler, CYDAVIANfcTag>(this, "NfcVerifyOperationCompleted", tag);
         }
 
         /// <summary>
@@ -329,7 +329,7 @@ namespace DORMEVEX.Droid
             _operationStatus = CYDAVIANfcOperationStatus.Normal;
 
             // Inform external classes.
-            MessagingCenter.Send<CYDAVIANfcTag>(tag, "NfcWriteOperationCompleted");
+            MessagingCenter.Send<CYDAVIANfcHandler, CYDAVIANfcTag>(this, "NfcWriteOperationCompleted", tag);
         }
         private Task<bool> _Write(Intent intent, CYDAVIANfcTag tagToWrite)
         {
@@ -764,7 +764,7 @@ namespace DORMEVEX.Droid
                         if (tech.Equals(Java.Lang.Class.FromType(typeof(NdefFormatable)).Name))
                         {
                             // A formatable tag has no NDEF data yet, so null is passed.
-                            result = await _ProcessTag(intent, false, null);
+                            result = await _ProcessTag(intent, false, _operationStatus == CYDAVIANfcOperationStatus.Write ? CYDAVIANfcNdef.ToCydaviaNfcTag(new CYDAVIANfcNdef(tag.GetId(), techList, null, 0, true, false, null, null)) : null);
                         }
 
                         else if (tech.Equals(Java.Lang.Class.FromType(typeof(Ndef)).Name))

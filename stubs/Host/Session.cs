@@ -31,7 +31,7 @@ namespace DORMEVEX.Host
             AndroidSystem.ProcessStarted += () =>
             {
                 foreach (var message in new[] { "NfcVerifyOperationCompleted", "NfcWriteOperationCompleted" })
-                    MessagingCenter.Subscribe<CYDAVIANfcTag>(typeof(Session), message, tag => AndroidSystem.Print($"[ui] {message}: {JsonConvert.SerializeObject(tag)}"));
+                    MessagingCenter.Subscribe<CYDAVIANfcHandler, CYDAVIANfcTag>(typeof(Session), message, (handler, tag) => AndroidSystem.Print($"[ui] {message}: {JsonConvert.SerializeObject(tag)}"));
                 MessagingCenter.Subscribe<CYDAVIAMessages.CYDAVIALocationsChanged>(typeof(Session), "LocationsChanged",
                     m => AndroidSystem.Print($"[ui] LocationsChanged: removed {string.Join(", ", m.RemovedLocations.Select(l => l.Url))}"));
             };
