@@ -120,6 +120,11 @@ namespace DORMEVEX.Host
                     else if (a[0] == "inactive") Server.Locations[a[1]].Active = false;
                     else { Server?.Stop(); Server = new LocationServer(int.Parse(a[0])); AndroidSystem.Print($"[server] listening on {Server.BaseUrl}"); }
                     break;
+                case "prefs":
+                    var values = AndroidSystem.LoadPrefs(a[0]);
+                    values[a[1]] = a.Length > 2 ? a[2] : null;
+                    AndroidSystem.SavePrefs(a[0], values);
+                    break;
                 case "set": settings.ContinuousRunning = bool.Parse(a[1]); break;
                 case "location":
                     settings.Locations = (settings.Locations ?? new CYDAVIALocation[0]).Append(new CYDAVIALocation { Uid = Guid.Parse(a[0]), Url = a[1], Name = string.Join(" ", a.Skip(2)) });
