@@ -30,6 +30,7 @@ namespace DORMEVEX.Tests
             Assert.Contains($"[server] office: NFC device 04A1B2 activated by {Resolve<IVIKIDevice>().Uuid}: known", output);
             Assert.Contains("NfcDeviceActivated succeeded for location http://127.0.0.1:5401/office.", output);
             Assert.Contains("vibrate", output);
+            Assert.Contains("NfcDeviceActivated failed for location http://127.0.0.1:5401/office.", Run($"tag 0C0D {Office}"));
 
             output = Run("tag 0507 99999999-2222-3333-4444-555555555555", "location 21111111-2222-3333-4444-555555555555 http://127.0.0.1:5401/lab Lab", "tag 0508 21111111-2222-3333-4444-555555555555");
             Assert.Contains("Nfc device is not attached to a known location.", output);
