@@ -82,6 +82,7 @@ namespace DORMEVEX.Tests
             var output = Run("set ContinuousRunning true", "boot");
             Assert.Contains("BOOT_COMPLETED to CYDAVIAContinuousRunningAutoStartReceiver", output);
             Assert.Contains("BOOT_COMPLETED to CYDAVIABeaconsMonitoringReceiver", output);
+            Assert.DoesNotContain("RangingBeacons", output);
             Assert.Contains("ContinuousRunning is set. Application will start.", output);
             Assert.Contains("MainActivity created", output);
 
