@@ -763,7 +763,8 @@ namespace DORMEVEX.Droid
 
                         if (tech.Equals(Java.Lang.Class.FromType(typeof(NdefFormatable)).Name))
                         {
-                            // A formatable tag has no NDEF data yet, so null is passed.
+                            // A formatable tag has no NDEF data yet: during a write a tag made from its id
+                            // is passed, so that it can be formatted and written; otherwise null is passed.
                             result = await _ProcessTag(intent, false, _operationStatus == CYDAVIANfcOperationStatus.Write ? CYDAVIANfcNdef.ToCydaviaNfcTag(new CYDAVIANfcNdef(tag.GetId(), techList, null, 0, true, false, null, null)) : null);
                         }
 
