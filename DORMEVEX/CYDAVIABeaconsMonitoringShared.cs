@@ -18,9 +18,10 @@ namespace DORMEVEX
             IEnumerable<CYDAVIARangingBeacon> rangingBeacons, Action onCheckActiveLocation)
         {
             var monitored = appSettings.BeaconsMonitoringEnabledLocations ?? new string[0];
-            var locations = (appSettings.Locations ?? new CYDAVIALocation[0])
+            var locations = appSettings.Locations
                 .Where(l => monitored.Any(m => string.Equals(m, l.Url, StringComparison.OrdinalIgnoreCase)));
             var tokens = await appSettings.GetTokensAsync();
+            var allBeacons = rangingBeacons ?? new CYDAVIARangingBeacon[0];
             var presenceChanged = false;
 
             foreach (var location in locations)
@@ -32,7 +33,7 @@ namespace DORMEVEX
                     continue;
                 }
 
-                var beacons = (rangingBeacons ?? new CYDAVIARangingBeacon[0]).Where(b => b.Uuid == location.Uid).ToArray();
+                var beacons = allBeacons.Where(b => b.Uuid == location.Uid).ToArray();
                 if (await clientDeviceControlService.ProcessRangingDataAsync(location.Url, token.Token, device.Uuid, from, to, beacons))
                 {
                     logger.Info($"ProcessRangingData - presence changed at {location.Url}.");
@@ -52,7 +53,7 @@ namespace DORMEVEX
         public static async Task CheckActiveLocationChanges(IVIKIAppSettings appSettings, IVIKIDevice device, IVIKILogger logger,
             IVIKIClientDeviceControlService clientDeviceControlService)
         {
-            var locations = appSettings.Locations ?? new CYDAVIALocation[0];
+            var locations = appSettings.Locations;
             var tokens = await appSettings.GetTokensAsync();
             var removed = new List<CYDAVIALocation>();
 
