@@ -26,6 +26,8 @@ namespace DORMEVEX.Droid
                     {
                         Log.Info(Tag, "********** ContinuousRunning is set. Application will start. **********");
                         var startupIntent = new Intent(context, typeof(SplashScreenActivity));
+                        // A receiver context has no task of its own, so the activity needs NewTask.
+                        startupIntent.AddFlags(ActivityFlags.NewTask);
                         context.StartActivity(startupIntent);
                     }
                     else

@@ -80,6 +80,8 @@ namespace Android.Util
         public static void Warn(string tag, string message) => AndroidSystem.Print($"W/{tag}: {message}");
         public static void Error(string tag, string message) => AndroidSystem.Print($"E/{tag}: {message}");
     }
+
+    public class AndroidRuntimeException : Java.Lang.Throwable { public AndroidRuntimeException(string message) : base(message) { } }
 }
 
 namespace Android.OS
@@ -214,7 +216,13 @@ namespace Android.Content
             return null;
         }
 
-        public virtual void StartActivity(Intent intent) => AndroidSystem.StartActivity(intent);
+        /// <summary>As on Android, a context that is not an activity has no task to start it in.</summary>
+        public virtual void StartActivity(Intent intent)
+        {
+            if (!(this is Android.App.Activity) && !intent.Flags.HasFlag(ActivityFlags.NewTask))
+                throw new Android.Util.AndroidRuntimeException("Calling startActivity() from outside of an Activity context requires the FLAG_ACTIVITY_NEW_TASK flag.");
+            AndroidSystem.StartActivity(intent);
+        }
         public void StartService(Intent service) => AndroidSystem.StartService(service, false);
         public void StartForegroundService(Intent service) => AndroidSystem.StartService(service, true);
         public bool StopService(Intent service) => AndroidSystem.StopService(service);
