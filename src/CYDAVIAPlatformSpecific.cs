@@ -75,11 +75,12 @@ namespace DORMEVEX.Droid
 		}
 		public void SetBrightness(float brightness)
 		{
-			try
+			// Window attributes may only be changed on the UI thread, so the change is posted
+			// there rather than run on the caller's thread. Its errors are thrown there too, so
+			// they are caught inside the posted block.
+			Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
 			{
-				// Window attributes may only be changed on the UI thread, so the change is posted
-				// there rather than run on the caller's thread.
-				Xamarin.Forms.Device.BeginInvokeOnMainThread(() =>
+				try
 				{
 					var window = Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity.Window;
 
@@ -89,12 +90,12 @@ namespace DORMEVEX.Droid
 					windowAttributes.CopyFrom(window.Attributes);
 					windowAttributes.ScreenBrightness = brightness;
 					window.Attributes = windowAttributes;
-				});
-			}
-			catch (Exception ex)
-			{
-				_logger.Warn(ex, "SetBrightness");
-			}
+				}
+				catch (Exception ex)
+				{
+					_logger.Warn(ex, "SetBrightness");
+				}
+			});
 		}
 	}
 }

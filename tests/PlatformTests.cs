@@ -20,6 +20,10 @@ namespace DORMEVEX.Tests
             Assert.Contains("wifi-ssid -> \"Office-5G\"", Run("wifi Office-5G", "call wifi-ssid"));
             Assert.Contains("ringtone plays content://settings/system/notification_sound", Run("call sound"));
             Assert.Contains("window brightness 0.3", Run("call brightness 0.3"));
+
+            var output = Run("boot", "call brightness 0.5");
+            Assert.Contains("WARN [CYDAVIAPlatformSpecific] SetBrightness", output);
+            Assert.DoesNotContain("FATAL", output);
         }
 
         [Fact]
