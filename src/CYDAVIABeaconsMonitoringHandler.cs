@@ -300,7 +300,7 @@ namespace DORMEVEX.Droid
                     _logger.Warn($"{nameof(_EnsureBeaconsMonitoringOnLocations)} - " +
                         $"Monitored location {monitoredLocationUrl} not found.");
 
-                    break;
+                    continue;
                 }
 
                 _logger.Info($"{nameof(_EnsureBeaconsMonitoringOnLocations)} - " +

@@ -43,6 +43,15 @@ namespace DORMEVEX.Tests
             Assert.Contains("BLE scan stopped", output);
             Assert.DoesNotContain("BLE scan started", output);
             Assert.Empty(new CYDAVIAAppSettings().BeaconsMonitoringEnabledLocations);
+
+            var settings = new CYDAVIAAppSettings();
+            var lab = new CYDAVIALocation { Uid = Guid.NewGuid(), Url = "http://127.0.0.1:5301/lab", Name = "Lab" };
+            settings.Locations = settings.Locations.Append(lab);
+            Run("call beacons-enable http://127.0.0.1:5301/office", "call beacons-enable http://127.0.0.1:5301/lab");
+            settings.Locations = new[] { lab };
+            output = Run("call beacons-enable http://127.0.0.1:5301/lab");
+            Assert.Contains("Monitored location http://127.0.0.1:5301/office not found.", output);
+            Assert.Contains("BLE scan started with 2 filters", output);
         }
 
         [Fact]
