@@ -71,9 +71,9 @@ namespace DORMEVEX.Tests
         public void ScannedBeaconsMatchingTheFiltersAreQueuedAsRangingWork()
         {
             var output = WithOffice(5304, "launch", "call beacons-enable http://127.0.0.1:5304/office",
-                $"beacons {Office}:1:258:-60 {Outdoor}:5:6:-70 aaaaaaaa-2222-3333-4444-555555555554:7:8:-80");
+                $"beacons {Office}:1:258:-60 {Outdoor}:5:6:-70 aaaaaaaa-2222-3333-4444-555555555554:7:8:-80 31313131-2222-3333-4444-555555555555:9:9:-80");
 
-            Assert.Contains("BLE scan matched 2 of 3", output);
+            Assert.Contains("BLE scan matched 2 of 4", output);
             Assert.Contains("work RangingBeacons queued", output);
             var beacons = _QueuedBeacons();
             Assert.Equal(new[] { Guid.Parse(Office), Guid.Parse(Outdoor) }, beacons.Select(b => b.Uuid));
