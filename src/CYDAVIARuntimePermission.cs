@@ -60,7 +60,8 @@ namespace DORMEVEX.Droid
             get
             {
                 // Android 12 (S) and later need only BLUETOOTH_SCAN. Older versions use BLUETOOTH
-                // and BLUETOOTH_ADMIN plus coarse location, which scanning requires there.
+                // and BLUETOOTH_ADMIN plus location, which scanning requires there: fine location
+                // on Android 10 and 11 (Q, R), coarse location before.
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.S)
                 {
                     var list = new List<(string androidPermission, bool isRuntime)>();
@@ -75,8 +76,8 @@ namespace DORMEVEX.Droid
                     list.Add((permissionBluetooth, true));
                     const string permissionBluetoothAdmin = Manifest.Permission.BluetoothAdmin;
                     list.Add((permissionBluetoothAdmin, true));
-                    const string permissionCoarseLocation = Manifest.Permission.AccessCoarseLocation;
-                    list.Add((permissionCoarseLocation, true));
+                    string permissionLocation = Build.VERSION.SdkInt >= BuildVersionCodes.Q ? Manifest.Permission.AccessFineLocation : Manifest.Permission.AccessCoarseLocation;
+                    list.Add((permissionLocation, true));
                     return list.ToArray();
                 }
             }

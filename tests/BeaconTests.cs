@@ -78,6 +78,11 @@ namespace DORMEVEX.Tests
             var beacons = _QueuedBeacons();
             Assert.Equal(new[] { Guid.Parse(Office), Guid.Parse(Outdoor) }, beacons.Select(b => b.Uuid));
             Assert.Equal((1, 258, -60), (beacons[0].Major, beacons[0].Minor, beacons[0].Rssi));
+
+            Device = new Session();
+            output = WithOffice(5306, "sdk 30", "launch", "call beacons-enable http://127.0.0.1:5306/office", $"beacons {Office}:1:2:-60");
+            Assert.Contains("BLE scan matched 1 of 1", output);
+            Assert.Contains("work RangingBeacons queued", output);
         }
 
         [Fact]

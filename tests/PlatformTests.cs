@@ -38,9 +38,10 @@ namespace DORMEVEX.Tests
 
             output = Run("answer BLUETOOTH_SCAN no", "call bluetooth-scan", "sdk 30", "call bluetooth-scan", "call post-notifications");
             Assert.Contains("bluetooth-scan -> false", output);
-            Assert.Contains("[user] android.permission.ACCESS_COARSE_LOCATION? yes", output);
+            Assert.Contains("[user] android.permission.ACCESS_FINE_LOCATION? yes", output);
             Assert.Contains("bluetooth-scan -> true", output);
             Assert.Contains("post-notifications -> true", output);
+            Assert.Contains("[user] android.permission.ACCESS_COARSE_LOCATION? yes", Run("sdk 28", "call bluetooth-scan"));
         }
 
         [Fact]

@@ -45,6 +45,7 @@ namespace Android
             public const string Bluetooth = "android.permission.BLUETOOTH";
             public const string BluetoothAdmin = "android.permission.BLUETOOTH_ADMIN";
             public const string AccessCoarseLocation = "android.permission.ACCESS_COARSE_LOCATION";
+            public const string AccessFineLocation = "android.permission.ACCESS_FINE_LOCATION";
         }
     }
 }

@@ -127,6 +127,11 @@ namespace Android.Bluetooth.LE
         public static void Deliver(IList<ScanResult> results)
         {
             if (!AndroidSystem.BluetoothEnabled) { AndroidSystem.Print("[system] Bluetooth is off: nothing is scanned"); return; }
+            // Before Android 12 results need location: fine from Android 10, coarse or fine before.
+            var sdk = OS.Build.VERSION.SdkInt;
+            if (sdk < OS.BuildVersionCodes.S && !AndroidSystem.Granted.Contains(Manifest.Permission.AccessFineLocation)
+                && (sdk >= OS.BuildVersionCodes.Q || !AndroidSystem.Granted.Contains(Manifest.Permission.AccessCoarseLocation)))
+            { AndroidSystem.Print("[system] no location permission: scan results are not delivered"); return; }
             if (Scans.Count == 0) AndroidSystem.Print("[system] no scan is running");
             foreach (var scan in Scans.ToArray())
             {
