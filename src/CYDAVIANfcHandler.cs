@@ -311,25 +311,39 @@ namespace DORMEVEX.Droid
         /// <param name="tag">NFC Tag object.</param>
         public void _EndVerifyOperation(CYDAVIANfcTag tag)
         {
-            // Reset the operation status.
-            _operationStatus = CYDAVIANfcOperationStatus.Normal;
+            // Ends on the main thread, where the UI begins and ends operations, so a tag and the
+            // UI cannot both end the same verify: only a pending one ends, once.
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                if (_operationStatus != CYDAVIANfcOperationStatus.Verify)
+                    return;
 
-            // Inform external classes.
-            MessagingCenter.Send<CYDAVIANfcHandler, CYDAVIANfcTag>(this, "NfcVerifyOperationCompleted", tag);
+                // Reset the operation status.
+                _operationStatus = CYDAVIANfcOperationStatus.Normal;
+
+                // Inform external classes.
+                MessagingCenter.Send<CYDAVIANfcHandler, CYDAVIANfcTag>(this, "NfcVerifyOperationCompleted", tag);
+            });
         }
 
         /// <summary>
-        /// The status is reset before the message is sent, so a subscriber can begin a new
-        /// operation from inside its handler.
+        /// Ends on the main thread, as verify does. The status is reset before the message is
+        /// sent, so a subscriber can begin a new operation from inside its handler.
         /// </summary>
         public void _EndWriteOperation(CYDAVIANfcTag tag)
         {
-            _tagToWrite = null;
-            // Reset the operation status.
-            _operationStatus = CYDAVIANfcOperationStatus.Normal;
+            MainThread.BeginInvokeOnMainThread(() =>
+            {
+                if (_operationStatus != CYDAVIANfcOperationStatus.Write)
+                    return;
 
-            // Inform external classes.
-            MessagingCenter.Send<CYDAVIANfcHandler, CYDAVIANfcTag>(this, "NfcWriteOperationCompleted", tag);
+                _tagToWrite = null;
+                // Reset the operation status.
+                _operationStatus = CYDAVIANfcOperationStatus.Normal;
+
+                // Inform external classes.
+                MessagingCenter.Send<CYDAVIANfcHandler, CYDAVIANfcTag>(this, "NfcWriteOperationCompleted", tag);
+            });
         }
         private Task<bool> _Write(Intent intent, CYDAVIANfcTag tagToWrite)
         {

@@ -1,6 +1,9 @@
+using Android;
 using Android.Nfc;
 using Android.Nfc.Tech;
+using DORMEVEX.Droid;
 using DORMEVEX.Host;
+using Xamarin.Forms;
 using Xunit;
 
 namespace DORMEVEX.Tests
@@ -41,7 +44,11 @@ namespace DORMEVEX.Tests
         [Fact]
         public void VerifySendsTheTagReadOrNullAndOnlyOneOperationAtATime()
         {
-            var output = Run("launch", $"tag 04a1b2 {Office}", "call nfc-verify", "call nfc-write " + Office, "tag 04a1b2");
+            Run("launch");
+            bool? onMainThread = null;
+            MessagingCenter.Subscribe<CYDAVIANfcHandler, CYDAVIANfcTag>(this, "NfcVerifyOperationCompleted", (h, t) => onMainThread ??= AndroidSystem.IsMainThread);
+            var output = Run($"tag 04a1b2 {Office}", "call nfc-verify", "call nfc-write " + Office, "tag 04a1b2");
+            Assert.True(onMainThread);
 
             Assert.Contains("nfc-write failed: InvalidOperationException: BeginWriteOperation", output);
             Assert.Contains($"[ui] NfcVerifyOperationCompleted: {{\"Id\":\"04A1B2\",\"LocationUID\":\"{Office}\"}}", output);
