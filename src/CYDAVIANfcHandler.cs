@@ -207,7 +207,7 @@ namespace DORMEVEX.Droid
         {
             // The NFC settings action exists from API 16. Older versions open the wireless
             // settings instead.
-            if ((int)Build.VERSION.SdkInt >= 16)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.JellyBean)
             {
                 Intent intent = new Intent(@"android.settings.NFC_SETTINGS");
                 _GetActivity().StartActivity(intent);

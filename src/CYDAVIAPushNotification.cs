@@ -260,7 +260,7 @@ namespace DORMEVEX.Droid
             // ***
             PackageInfo packageInfo;
             // API 33 and later use the PackageInfoFlags overload. Of(0) requests no extra data.
-            if ((int)global::Android.OS.Build.VERSION.SdkInt >= 33)
+            if (Build.VERSION.SdkInt >= BuildVersionCodes.Tiramisu)
                 packageInfo = context.PackageManager.GetPackageInfo(context.PackageName, PackageManager.PackageInfoFlags.Of(0));
             else
                 packageInfo = context.PackageManager.GetPackageInfo(context.PackageName, 0);

@@ -79,7 +79,7 @@ namespace DORMEVEX.Droid
             {
                 CYDAVIALocalNotification.InitializeNotificationChannel(
                            this.ApplicationContext,
-                           "CYDAVIA_Notification_Debug_Channel",
+                           CYDAVIAAndroidGlobals.Notification_DebugChannleId,
                            "Debug",
                            false,
                            true

@@ -89,7 +89,7 @@ namespace Android.OS
 {
     public interface IParcelable { }
 
-    public enum BuildVersionCodes { N = 24, NMr1 = 25, O = 26, P = 28, Q = 29, R = 30, S = 31, Tiramisu = 33 }
+    public enum BuildVersionCodes { JellyBean = 16, N = 24, NMr1 = 25, O = 26, P = 28, Q = 29, R = 30, S = 31, Tiramisu = 33 }
 
     public static class Build
     {
