@@ -28,7 +28,7 @@ namespace DORMEVEX.Droid
             var result = new CYDAVIAActivityResultListner(activity);
             var intent = new Intent(global::Android.Provider.Settings.ActionRequestIgnoreBatteryOptimizations);
             // The package URI names this app as the one to exempt from battery optimization.
-            intent.SetData(global::Android.Net.Uri.Parse("package:" + ((Context)activity).PackageName));
+            intent.SetData(global::Android.Net.Uri.Parse("package:" + activity.PackageName));
             activity.StartActivityForResult(intent, 3);
 
             return result.Task;

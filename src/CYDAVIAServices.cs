@@ -17,7 +17,7 @@ namespace DORMEVEX.Droid
 
 			// From API 26, a service that must run in the background has to be started with
 			// StartForegroundService and must then call StartForeground promptly.
-			if (foregroundService && (int)Build.VERSION.SdkInt >= (int)BuildVersionCodes.O)
+			if (foregroundService && Build.VERSION.SdkInt >= BuildVersionCodes.O)
 				context.StartForegroundService(serviceIntent);
 			else
 				context.StartService(serviceIntent);

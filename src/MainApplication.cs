@@ -136,9 +136,8 @@ namespace DORMEVEX.Droid
             try
             {
                 var sb = new StringBuilder();
-                if (exception is AggregateException)
+                if (exception is AggregateException ae)
                 {
-                    var ae = (AggregateException)exception;
                     if (ae.InnerExceptions != null)
                     {
                         foreach (var ex in ae.InnerExceptions)
@@ -155,9 +154,8 @@ namespace DORMEVEX.Droid
                     else
                         sb.AppendLine(ae.ToString());
                 }
-                else if (exception is Exception)
+                else if (exception is Exception ex)
                 {
-                    var ex = (Exception)exception;
                     sb.AppendLine(ex.ToString());
                 }
                 else
