@@ -429,8 +429,7 @@ namespace DORMEVEX.Droid
             // For Android 11 and lower. App can't ask for this permissions programmatically.
             if (Build.VERSION.SdkInt < BuildVersionCodes.S)
             {
-                var result = _CheckBluetoothIsOn();
-                return result;
+                return _CheckBluetoothIsOn();
             }
 
             var status = await Permissions.CheckStatusAsync<CYDAVIABluetoothPermissions>();
@@ -496,10 +495,8 @@ namespace DORMEVEX.Droid
         {
             var intent = new Intent(_context, typeof(CYDAVIABeaconsMonitoringReceiver));
 
-            var pendingIntent = PendingIntent.GetBroadcast(
+            return PendingIntent.GetBroadcast(
                 _context, 0, intent, PendingIntentFlags.UpdateCurrent | PendingIntentFlags.Mutable);
-                
-            return pendingIntent;
         }
 
         /// <summary>

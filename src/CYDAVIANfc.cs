@@ -30,7 +30,6 @@ namespace DORMEVEX.Droid
         /// </summary>
         public static CYDAVIANfcNdef FromNdef(Ndef ndef, global::Android.OS.IParcelable[] messages)
         {
-            CYDAVIANfcNdef cydaviaNdef = null;
             List<CYDAVIANfcNdefRecord> cachedRecords = null;
             List<CYDAVIANfcNdefRecord> records = null;
 
@@ -78,9 +77,7 @@ namespace DORMEVEX.Droid
             }
 
             // A null Tag leaves Id null, which ToCydaviaNfcTag treats as "no tag".
-            cydaviaNdef = new CYDAVIANfcNdef(ndef.Tag?.GetId(), ndef.Tag?.GetTechList(), ndef.Type, ndef.MaxSize, ndef.IsWritable, makeReadOnlyValue, cachedRecords?.ToArray(), records?.ToArray());
-
-            return cydaviaNdef;
+            return new CYDAVIANfcNdef(ndef.Tag?.GetId(), ndef.Tag?.GetTechList(), ndef.Type, ndef.MaxSize, ndef.IsWritable, makeReadOnlyValue, cachedRecords?.ToArray(), records?.ToArray());
         }
 
         /// <summary>
@@ -175,9 +172,7 @@ namespace DORMEVEX.Droid
 
                 byte[] payload = Encoding.ASCII.GetBytes(jsonPayload);
 
-                NdefRecord ndefRecord = new NdefRecord(NdefRecord.TnfMimeMedia, type, id, payload);
-
-                return ndefRecord;
+                return new NdefRecord(NdefRecord.TnfMimeMedia, type, id, payload);
             }
             catch (System.Exception exception)
             {

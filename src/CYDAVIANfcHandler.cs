@@ -353,8 +353,7 @@ namespace DORMEVEX.Droid
             }
 
             // The tag extra is missing when the intent did not come from NFC dispatch.
-            var t = CYDAVIAIntentExtensions.GetParcelableExtra(intent, NfcAdapter.ExtraTag, Class.FromType(typeof(Tag)));
-            Tag tag = t as Tag;
+            var tag = CYDAVIAIntentExtensions.GetParcelableExtra(intent, NfcAdapter.ExtraTag, Class.FromType(typeof(Tag))) as Tag;
             if (tag == null)
             {
                 throw new InvalidOperationException("Failed to write tag, tag is null.");
@@ -371,8 +370,7 @@ namespace DORMEVEX.Droid
                 throw new InvalidOperationException("Failed to make tag read only, received null intent.");
             }
 
-            Java.Lang.Object o = CYDAVIAIntentExtensions.GetParcelableExtra(intent, NfcAdapter.ExtraTag, Java.Lang.Class.FromType(typeof(Tag)));
-            Tag tag = o as Tag;
+            var tag = CYDAVIAIntentExtensions.GetParcelableExtra(intent, NfcAdapter.ExtraTag, Java.Lang.Class.FromType(typeof(Tag))) as Tag;
             if (tag == null)
             {
                 throw new InvalidOperationException("Failed to make tag read only, tag is null.");
@@ -428,8 +426,7 @@ namespace DORMEVEX.Droid
                 throw new InvalidOperationException("Failed to erase tag, received null intent.");
             }
 
-            var t = CYDAVIAIntentExtensions.GetParcelableExtra(intent, NfcAdapter.ExtraTag, Java.Lang.Class.FromType(typeof(Tag)));
-            var tag = t as Tag;
+            var tag = CYDAVIAIntentExtensions.GetParcelableExtra(intent, NfcAdapter.ExtraTag, Java.Lang.Class.FromType(typeof(Tag))) as Tag;
             if (tag == null)
             {
                 throw new InvalidOperationException("Failed to erase tag, tag is null.");
@@ -611,9 +608,7 @@ namespace DORMEVEX.Droid
             intent.AddFlags(ActivityFlags.SingleTop | ActivityFlags.ClearTop);
             // Must be mutable so the system can add the tag extras to the intent. Android 12 and
             // later also require the mutability flag to be stated.
-            const PendingIntentFlags flags = PendingIntentFlags.Mutable;
-
-            return PendingIntent.GetActivity(_context, 0, intent, flags);
+            return PendingIntent.GetActivity(_context, 0, intent, PendingIntentFlags.Mutable);
         }    
 
         private void _AddTagDiscoveredListener()

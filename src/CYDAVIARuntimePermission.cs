@@ -46,8 +46,7 @@ namespace DORMEVEX.Droid
             get
             {
                 var list = new List<(string androidPermission, bool isRuntime)>();
-                const string permission = Manifest.Permission.PostNotifications;
-                list.Add((permission, true));
+                list.Add((Manifest.Permission.PostNotifications, true));
                 return list.ToArray();
             }
         }
@@ -65,19 +64,15 @@ namespace DORMEVEX.Droid
                 if (Build.VERSION.SdkInt >= BuildVersionCodes.S)
                 {
                     var list = new List<(string androidPermission, bool isRuntime)>();
-                    const string permissionBluetoothScan = Manifest.Permission.BluetoothScan;
-                    list.Add((permissionBluetoothScan, true));
+                    list.Add((Manifest.Permission.BluetoothScan, true));
                     return list.ToArray();
                 }
                 else
                 {
                     var list = new List<(string androidPermission, bool isRuntime)>();
-                    const string permissionBluetooth = Manifest.Permission.Bluetooth;
-                    list.Add((permissionBluetooth, true));
-                    const string permissionBluetoothAdmin = Manifest.Permission.BluetoothAdmin;
-                    list.Add((permissionBluetoothAdmin, true));
-                    string permissionLocation = Build.VERSION.SdkInt >= BuildVersionCodes.Q ? Manifest.Permission.AccessFineLocation : Manifest.Permission.AccessCoarseLocation;
-                    list.Add((permissionLocation, true));
+                    list.Add((Manifest.Permission.Bluetooth, true));
+                    list.Add((Manifest.Permission.BluetoothAdmin, true));
+                    list.Add((Build.VERSION.SdkInt >= BuildVersionCodes.Q ? Manifest.Permission.AccessFineLocation : Manifest.Permission.AccessCoarseLocation, true));
                     return list.ToArray();
                 }
             }
