@@ -36,9 +36,9 @@ namespace DORMEVEX.Droid
                     }
 
                 }
-                catch (System.Exception ex1)
+                catch (System.Exception ex)
                 {
-                    Log.Error(Tag, ex1.ToString());
+                    Log.Error(Tag, ex.ToString());
                 }
             }
         }

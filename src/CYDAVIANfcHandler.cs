@@ -938,11 +938,11 @@ namespace DORMEVEX.Droid
             {
                 var nfcHandler = Resolver.Resolve<IVIKINfcHandler>();
                 // Nothing happens unless the resolved handler is this class.
-                if (nfcHandler is CYDAVIANfcHandler s)
+                if (nfcHandler is CYDAVIANfcHandler cydaviaNfcHandler)
                 {
                     // The task is not awaited, so the catch below covers only the synchronous part
                     // of the call.
-                    var _ = s.OnProcessIntent(intent); // process intent and reset if parsed
+                    var _ = cydaviaNfcHandler.OnProcessIntent(intent); // process intent and reset if parsed
                 }
             }
             catch (System.Exception e)
